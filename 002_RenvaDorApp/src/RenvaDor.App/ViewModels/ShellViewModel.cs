@@ -1,0 +1,10 @@
+namespace RenvaDor.App.ViewModels;
+
+public enum AppSection
+{
+    Overview,
+    Cleanup,
+    Startup,
+    OneClick,
+    Uninstall
+}
