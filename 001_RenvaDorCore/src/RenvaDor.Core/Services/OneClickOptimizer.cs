@@ -92,7 +92,7 @@ public sealed class OneClickOptimizer : IOneClickOptimizer
         var startupItems = await Task.Run(() => _startupService.Refresh(), cancellationToken);
 
         var suggestions = startupItems
-            .Where(item => !item.IsDisabled && item.Risk != Models.Startup.StartupItemRisk.System)
+            .Where(item => !item.IsDisabled && item.Risk != Models.Startup.StartupRiskLevel.System)
             .OrderByDescending(item => (int)item.Risk)
             .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
             .Take(MaxSuggestions)
