@@ -182,7 +182,7 @@ public sealed partial class CleanupViewModel : ObservableObject
             mode == DeleteMode.Permanent ? "确认永久删除" : "确认清理",
             message,
             mode == DeleteMode.Permanent ? "永久删除" : "开始清理",
-            destructive: mode == DeleteMode.Permanent);
+            danger: mode == DeleteMode.Permanent);
         if (!confirmed)
         {
             return;
@@ -272,7 +272,7 @@ public sealed partial class CleanupViewModel : ObservableObject
             "清空回收站",
             $"回收站中有 {RecycleBinText}。清空后这些文件无法恢复，确认继续？",
             "清空回收站",
-            destructive: true);
+            danger: true);
         if (!confirmed)
         {
             return;

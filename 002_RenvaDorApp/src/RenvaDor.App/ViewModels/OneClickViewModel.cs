@@ -52,7 +52,7 @@ public sealed partial class OneClickViewModel : ObservableObject
             title: "开始一键优化",
             message: "将执行三步操作：\n\n1. 清理安全类垃圾文件（自动移入回收站，可还原）\n2. 释放闲置内存并刷新 DNS 缓存（不结束任何进程）\n3. 体检开机自启项并给出建议（不会自动改动任何启动项）\n\n确认开始？",
             confirmText: "开始优化",
-            isDanger: false);
+            danger: false);
 
         if (!confirmed)
         {

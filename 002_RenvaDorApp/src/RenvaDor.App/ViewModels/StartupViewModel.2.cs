@@ -49,7 +49,7 @@ public sealed partial class StartupViewModel : ObservableObject
 
         try
         {
-            var items = await Task.Run(() => _startupService.Scan());
+            var items = await Task.Run(() => _startupService.Refresh());
             Items.Clear();
             foreach (var entry in items)
             {
@@ -177,7 +177,7 @@ public sealed partial class StartupViewModel : ObservableObject
         try
         {
             IsLoading = true;
-            var items = await Task.Run(() => _startupService.Scan());
+            var items = await Task.Run(() => _startupService.Refresh());
             Items.Clear();
             foreach (var entry in items)
             {

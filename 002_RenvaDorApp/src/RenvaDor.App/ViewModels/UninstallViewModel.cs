@@ -63,7 +63,7 @@ public sealed partial class UninstallViewModel : ObservableObject
 
         try
         {
-            var apps = await Task.Run(() => _uninstallService.ListInstalledApps());
+            var apps = await Task.Run(() => _uninstallService.EnumerateApps());
             _allRows = apps.Select(app => new UninstallItemRow(app)).ToList();
             VisibleItems.Clear();
             foreach (var row in _allRows)
