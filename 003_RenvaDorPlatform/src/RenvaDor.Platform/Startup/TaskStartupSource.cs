@@ -109,7 +109,7 @@ public sealed class TaskStartupSource : IStartupSource
                     Name = name,
                     Command = xml,
                     Location = path,
-                    Risk = microsoft ? StartupRiskLevel.Recommended : StartupRiskLevel.Recommended,
+                    Risk = microsoft ? StartupRiskLevel.CautionSuggest : StartupRiskLevel.Recommended,
                     RequiresAdministrator = microsoft,
                     IsDisabled = (int)task.State == TaskStateDisabled
                 });
