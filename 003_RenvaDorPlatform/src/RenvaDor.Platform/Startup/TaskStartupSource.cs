@@ -41,11 +41,11 @@ public sealed class TaskStartupSource : IStartupSource
     }
 
     public StartupDisableOutcome Disable(StartupItem item)
-        => RunSchtasks("/change", "/disable", "/tn", item.Location, "/f");
+        => RunSchtasks("/change", "/disable", "/tn", item.Location);
 
     public bool Enable(StartupItem item, StartupBackupRecord? backup, out string? error)
     {
-        var outcome = RunSchtasks("/change", "/enable", "/tn", item.Location, "/f");
+        var outcome = RunSchtasks("/change", "/enable", "/tn", item.Location);
         error = outcome.Error;
         return outcome.Success;
     }
