@@ -14,8 +14,8 @@ public sealed class RiskToBrushConverter : IValueConverter
         {
             CleanupRiskLevel r => r switch
             {
-                CleanupRiskLevel.Low => "SuccessBrush",
-                CleanupRiskLevel.Medium => "WarningBrush",
+                CleanupRiskLevel.Safe => "SuccessBrush",
+                CleanupRiskLevel.Cautious => "WarningBrush",
                 CleanupRiskLevel.High => "DangerBrush",
                 _ => "TextMutedBrush"
             },

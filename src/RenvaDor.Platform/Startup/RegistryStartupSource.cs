@@ -184,9 +184,9 @@ public sealed class RegistryStartupSource : IStartupSource
     private static IReadOnlyList<StartupRegistryLocation> CreateDefaultLocations() =>
         new StartupRegistryLocation[]
         {
-            new(RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", "HKCU", false, StartupRiskLevel.Recommended),
-            new(RegistryHive.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Run", "HKLM", true, StartupRiskLevel.CautionSuggest),
-            new(RegistryHive.LocalMachine, @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run", "HKLM (32 位)", true, StartupRiskLevel.CautionSuggest),
+            new(RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", "HKCU", false, StartupRiskLevel.Low),
+            new(RegistryHive.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Run", "HKLM", true, StartupRiskLevel.Medium),
+            new(RegistryHive.LocalMachine, @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run", "HKLM (32 位)", true, StartupRiskLevel.Medium),
         };
 
     private static bool TryParseId(string id, out RegistryHive hive, out string subKey, out string valueName)

@@ -63,7 +63,7 @@ public sealed class ServiceStartupSource : IStartupSource
                         Publisher = ResolvePublisher(pathName),
                         Location = $@"HKLM\SYSTEM\CurrentControlSet\Services\{name}",
                         Detail = state == "Running" ? "正在运行" : "已停止",
-                        Risk = StartupRiskLevel.CautionSuggest,
+                        Risk = StartupRiskLevel.Medium,
                         RequiresAdministrator = true,
                     });
                 }

@@ -109,7 +109,7 @@ public sealed class TaskStartupSource : IStartupSource
                     Name = name,
                     Command = xml,
                     Location = path,
-                    Risk = microsoft ? StartupRiskLevel.CautionSuggest : StartupRiskLevel.Recommended,
+                    Risk = microsoft ? StartupRiskLevel.Medium : StartupRiskLevel.Low,
                     RequiresAdministrator = microsoft,
                     IsDisabled = (int)task.State == TaskStateDisabled
                 });

@@ -12,12 +12,10 @@ public sealed class CleanupCategory
     public bool SelectedByDefault { get; init; }
 }
 
-/// <summary>清理风险等级；Safe 与 Low、Cautious 与 Medium 是同一级的两个名字。</summary>
+/// <summary>清理风险等级。</summary>
 public enum CleanupRiskLevel
 {
     Safe,
-    Low = Safe,
     Cautious,
-    Medium = Cautious,
     High
 }

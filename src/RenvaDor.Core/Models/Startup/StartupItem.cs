@@ -43,16 +43,14 @@ public enum StartupSource
 
 /// <summary>
 /// 禁用该启动项的风险，从最不能动（System）到最可放心禁用（Low）排列：
-/// 数值越大越适合建议用户禁用。Recommended 即 Low，CautionSuggest 即 Medium。
+/// 数值越大越适合建议用户禁用。
 /// </summary>
 public enum StartupRiskLevel
 {
     System,
     High,
     Medium,
-    CautionSuggest = Medium,
-    Low,
-    Recommended = Low
+    Low
 }
 
 /// <summary>已禁用启动项的备份：恢复时由原来源按 <see cref="RestorePayload"/> 还原。</summary>
