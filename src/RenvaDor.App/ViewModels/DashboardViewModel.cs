@@ -93,7 +93,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     public ObservableCollection<DiskItemViewModel> Disks { get; } = new();
 
     /// <summary>
-    /// 作用：启动 1 秒刷新计时器并立即刷新一次。
+    /// 启动 1 秒刷新计时器并立即刷新一次。
     /// </summary>
     public void Start()
     {
@@ -183,11 +183,11 @@ public sealed partial class DashboardViewModel : ObservableObject
             + " / "
             + SizeFormatter.Format(snapshot.Memory.TotalBytes);
 
-        var nearestDisk = snapshot.Disks
+        var fullestDisk = snapshot.Disks
             .Where(d => d.TotalBytes > 0)
             .OrderBy(d => d.FreePercent)
             .FirstOrDefault();
-        if (nearestDisk is null)
+        if (fullestDisk is null)
         {
             DiskUsage = 0;
             DiskFreeText = "--";
@@ -195,9 +195,9 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         else
         {
-            DiskUsage = nearestDisk.UsedPercent;
-            DiskFreeText = "剩余 " + SizeFormatter.Format(nearestDisk.FreeBytes);
-            DiskDetailText = nearestDisk.Drive + " · 共 " + SizeFormatter.Format(nearestDisk.TotalBytes);
+            DiskUsage = fullestDisk.UsedPercent;
+            DiskFreeText = "剩余 " + SizeFormatter.Format(fullestDisk.FreeBytes);
+            DiskDetailText = fullestDisk.Drive + " · 共 " + SizeFormatter.Format(fullestDisk.TotalBytes);
         }
 
         ProcessCount = snapshot.RunningProcesses;

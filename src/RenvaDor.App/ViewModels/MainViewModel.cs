@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace RenvaDor.App.ViewModels;
@@ -69,7 +68,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>分区切换时联动页面。</summary>
     /// <param name="value">新分区。</param>
-    [SuppressMessage("Style", "IDE0060")]
     partial void OnSectionChanged(AppSection value) => ApplySection(value);
 
     private void ApplySection(AppSection section)

@@ -99,7 +99,7 @@ public sealed class CleanupService : ICleanupService
 
             if (!_guard.IsSafe(entry.Path, out var reason))
             {
-                failures.Add(new CleanupFailure { Path = entry.Path, Reason = reason! });
+                failures.Add(new CleanupFailure { Path = entry.Path, Reason = reason });
                 continue;
             }
 
@@ -116,7 +116,7 @@ public sealed class CleanupService : ICleanupService
             }
             else
             {
-                failures.Add(new CleanupFailure { Path = entry.Path, Reason = string.IsNullOrWhiteSpace(error) ? "删除失败" : error! });
+                failures.Add(new CleanupFailure { Path = entry.Path, Reason = string.IsNullOrWhiteSpace(error) ? "删除失败" : error });
             }
         }
 

@@ -93,7 +93,7 @@ public sealed class ServiceStartupSource : IStartupSource
                 return StartupDisableOutcome.Fail("服务注册表键不存在");
             }
 
-            var currentStart = serviceKey.GetValue("Start") is int startValue ? startValue : 2;
+            var currentStart = serviceKey.GetValue("Start") is int startValue ? startValue : StartTypeAutomatic;
             var currentDelayed = serviceKey.GetValue("DelayedAutostart") is int delayedValue ? delayedValue : 0;
 
             serviceKey.SetValue("Start", StartTypeDisabled, RegistryValueKind.DWord);

@@ -100,14 +100,14 @@ public sealed class TaskStartupSource : IStartupSource
                 if (!HasAutoStartTrigger(definition)) continue;
                 string path = (string)task.Path;
                 string name = (string)task.Name;
-                string xml = ReadCommand(definition);
+                string command = ReadCommand(definition);
                 bool microsoft = path.StartsWith("\\Microsoft\\", StringComparison.OrdinalIgnoreCase);
                 items.Add(new StartupItem
                 {
                     Id = IdPrefix + path,
                     Source = StartupSource.ScheduledTask,
                     Name = name,
-                    Command = xml,
+                    Command = command,
                     Location = path,
                     Risk = microsoft ? StartupRiskLevel.Medium : StartupRiskLevel.Low,
                     RequiresAdministrator = microsoft,

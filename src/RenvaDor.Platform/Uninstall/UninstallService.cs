@@ -158,9 +158,9 @@ namespace RenvaDor.Platform.Uninstall
 
             // 回退：从卸载命令中解析（很多程序 UninstallString 就是 .exe 路径）
             if (values.TryGetValue("UninstallString", out object v) && v is string command &&
-                UninstallCommandParser.TrySplit(command, out string? loc, out _))
+                UninstallCommandParser.TrySplit(command, out string? executablePath, out _))
             {
-                string expanded = Environment.ExpandEnvironmentVariables(loc).Trim();
+                string expanded = Environment.ExpandEnvironmentVariables(executablePath).Trim();
                 if (expanded.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(expanded))
                 {
                     return expanded;
@@ -178,7 +178,7 @@ namespace RenvaDor.Platform.Uninstall
                 return UninstallLaunchOutcome.Fail("无法解析软件的注册表位置");
             }
 
-            UninstallRegistryLocation location = System.Linq.Enumerable.FirstOrDefault(_locations, item => item.ViewName == viewName);
+            UninstallRegistryLocation location = _locations.FirstOrDefault(item => item.ViewName == viewName);
             if (location is null)
             {
                 return UninstallLaunchOutcome.Fail("软件的注册表位置无效");
@@ -195,7 +195,7 @@ namespace RenvaDor.Platform.Uninstall
                 }
 
                 string command = entryKey.GetValue("UninstallString") as string;
-                if (command is null || string.IsNullOrWhiteSpace(command))
+                if (string.IsNullOrWhiteSpace(command))
                 {
                     return UninstallLaunchOutcome.Fail("该软件没有提供卸载命令");
                 }
