@@ -77,6 +77,20 @@ public sealed class OneClickOptimizer : IOneClickOptimizer
                 cancellationToken);
         }
 
+        // 清理中途被取消：带着已清理的部分结果返回，不再进入后面的步骤
+        if (cleanResult.Canceled)
+        {
+            return new OneClickResult
+            {
+                FreedBytes = cleanResult.FreedBytes,
+                DeletedCount = cleanResult.DeletedCount,
+                SkippedCount = cleanResult.FailureCount,
+                CategoryNames = cleanResult.CategoryNames,
+                Duration = stopwatch.Elapsed,
+                Canceled = true
+            };
+        }
+
         // 3) 性能优化：削减闲置工作集（收拢内存刷新）+ 刷新 DNS 解析缓存
         Report(progress, OneClickPhase.Optimizing, 72, "正在释放闲置内存…");
         // 释放闲置工作集会依次读取所有进程的内存计数器、挨个访问大量进程句柄，放到线程池跑，避免点击时卡一下界面
