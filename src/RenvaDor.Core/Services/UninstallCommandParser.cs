@@ -59,20 +59,25 @@ public static class UninstallCommandParser
         return executablePath.Length > 0;
     }
 
-    /// <summary>返回整条命令中最后一个已知扩展名之后的位置；找不到返回 -1。</summary>
+    /// <summary>返回命令中第一个后接空白或位于结尾的已知扩展名之后的位置；找不到返回 -1。</summary>
     private static int FindKnownExtensionEnd(string command)
     {
         var best = -1;
         foreach (var extension in KnownExtensions)
         {
-            var index = command.LastIndexOf(extension, StringComparison.OrdinalIgnoreCase);
+            var index = command.IndexOf(extension, StringComparison.OrdinalIgnoreCase);
+            while (index >= 0 && index + extension.Length < command.Length && !char.IsWhiteSpace(command[index + extension.Length]))
+            {
+                index = command.IndexOf(extension, index + 1, StringComparison.OrdinalIgnoreCase);
+            }
+
             if (index < 0)
             {
                 continue;
             }
 
             var end = index + extension.Length;
-            if (end > best)
+            if (best < 0 || end < best)
             {
                 best = end;
             }
