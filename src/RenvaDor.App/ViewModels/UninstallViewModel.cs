@@ -65,11 +65,7 @@ public sealed partial class UninstallViewModel : ObservableObject
         {
             var apps = await Task.Run(() => _uninstallService.EnumerateApps());
             _allRows = apps.Select(app => new UninstallItemRow(app)).ToList();
-            VisibleItems.Clear();
-            foreach (var row in _allRows)
-            {
-                VisibleItems.Add(row);
-            }
+            ApplyFilter();
 
             var totalSizeKb = apps.Sum(app => app.EstimatedSizeKb.GetValueOrDefault());
             SummaryText = $"共 {_allRows.Count} 款软件，登记占用合计约 {totalSizeKb / 1024.0:0.#} MB";
