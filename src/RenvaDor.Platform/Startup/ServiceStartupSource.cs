@@ -45,7 +45,8 @@ public sealed class ServiceStartupSource : IStartupSource
         {
             using var searcher = new ManagementObjectSearcher(
                 "SELECT Name, DisplayName, PathName, State FROM Win32_Service WHERE StartMode = 'Auto'");
-            foreach (var item in searcher.Get())
+            using var services = searcher.Get();
+            foreach (var item in services)
             {
                 try
                 {
@@ -70,6 +71,10 @@ public sealed class ServiceStartupSource : IStartupSource
                 catch (Exception ex)
                 {
                     _logger.Warn($"读取自启动服务详情失败：{ex.Message}");
+                }
+                finally
+                {
+                    item.Dispose();
                 }
             }
         }
